@@ -1,0 +1,292 @@
+using System;
+using System.Net.Sockets;
+using System.Threading;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace ObleNix
+{
+	public class Server : BasicSession
+	{
+		public static bool _useAliveCheck = false;
+
+		public static bool _divideSmallPacket = false;
+		public static int _divideSmallPacketLength = 3;
+
+		public static int _aliveCheckTime = 1000 * 10;
+		public static int _port = 9280;
+		public static int _udpPort = 8050;
+		public static int _maxQueueCount = 500;
+		public static bool _useAutoSocketClose = true;
+		public static bool _verbose = false;
+
+		static Server _self = null;
+		
+		private Dictionary<String, Session> _sessions = null;
+		private Thread _thread = null;
+		private long _oldCheckTime = 0;
+		public GameProtocol _protocol = new GameProtocol();
+		
+		private Queue _queue = new Queue();
+		private bool _finish = false;
+
+		public Server()
+		{
+			_self = this;
+			_oldCheckTime = Util.tick();
+			_sessions = new Dictionary<String, Session>();
+			
+			accept(_port);
+		}
+
+
+		public void push(QueueMessage m)
+		{
+			_queue.push(m, 1000);
+		}
+
+		public virtual void stopSocket()
+		{
+			_socket.Close();
+			_sessions.Clear();
+		}
+
+		static public Server getSelf()
+		{
+			Util.assert(null != _self);
+			return _self;
+		}
+
+		virtual public void removeSession(Session session)
+		{
+			Util.assert(null != session._key);
+			bool removed = _sessions.Remove(session._key);
+			Util.assert(removed);
+
+			Util.assert(null != session);
+			session.closeSocket();
+		}
+
+		public void addSession(Session newsession)
+		{
+			Util.assert(null != newsession);
+			Util.assert(null != newsession._socket);
+			Util.assert(null != newsession._key);
+
+			_sessions.Add(newsession._key, newsession);
+		}
+
+		override protected void acceptCallback(System.IAsyncResult asyn)
+		{
+			ServerConnectedMessage m = new ServerConnectedMessage();
+			m._server = this;
+			m._result = asyn;
+
+			this.push(m);
+		}
+
+		override protected void onAccepted(Socket newsocket)
+		{
+			Session newsession = buildSession();
+			newsession._socket = newsocket;
+			newsession._server = this;
+
+			// session initialize
+			newsession.initialize();
+
+			newsession._mode = Mode.Connected;
+
+			// add
+			addSession(newsession);
+		}
+
+		public override void process()
+		{
+			update();
+
+			checkClients();
+			
+			processClients();
+
+			QueueMessage qm = _queue.pop(1000);
+			if (null == qm) return;
+
+			Util.assert(null != qm);
+			qm.process();
+		}
+		
+		public void threadLoop()
+		{
+			Console.WriteLine("Start");
+			while (false == _finish)
+			{
+				update();
+
+				checkClients();
+				
+				processClients();
+				
+				QueueMessage qm = _queue.pop(1000);
+				if (null == qm) continue;
+				
+				Util.assert(null != qm);
+				qm.process();
+			} 
+			stopSocket();
+			
+			Console.WriteLine("Server End");
+		}
+		
+		public void start()
+		{
+			Util.assert(null == _thread);
+			
+			ThreadStart ts = new ThreadStart(threadLoop);
+			_thread = new Thread(ts);
+			_thread.Start();
+		}
+		
+		public void stop()
+		{
+			Util.assert(_thread);
+			_finish = true;
+			
+			ServerWakeupMessage m = new ServerWakeupMessage();
+			this.push(m);
+			
+			_thread.Join();
+			_thread = null;
+		}
+		
+		public ArrayList getAllSessions()
+		{
+			ArrayList list = new ArrayList();
+			foreach (KeyValuePair<String, Session> p in _sessions)
+			{
+				Session s = p.Value;
+				Util.assert(null != s);
+				list.Add(s);
+			}
+			return list;
+		}
+		
+		public void processClients()
+		{
+			foreach(KeyValuePair<String, Session> p in _sessions)
+			{
+				Session s = p.Value;
+				s.process();
+			}
+		}
+		
+		public void checkClients()
+		{
+			long current = Util.tick();
+			long delta = current - _oldCheckTime;
+			if (delta < 1000) return;
+			_oldCheckTime = current;
+			
+			// Check Death
+			ArrayList removes = new ArrayList();
+			foreach (KeyValuePair<String, Session> p in _sessions)
+			{
+				Session s = p.Value;
+				Util.assert(null!=s);
+				if (true == s.canRemove())
+				{
+					removes.Add(s);
+				}
+			}
+			foreach (Session s0 in removes)
+			{
+				Session s = s0 as Session;
+				Util.assert(null!=s);
+				Util.assert(false==s.active);
+				removeSession(s);
+			}
+		}
+		
+		public void listSessions()
+		{
+			Console.WriteLine("List Sessions=" + _sessions.Count);
+			int total = _sessions.Count;
+			int concount = 1;
+			foreach (KeyValuePair<String, Session> p in _sessions)
+			{
+				Session s = p.Value;
+				Util.assert(null!=s);
+				Console.WriteLine("Session "+concount+"/"+total+"   "+p.Value);
+				concount++;
+			}
+		}
+		
+		public void disconnectSessions()
+		{
+			Console.WriteLine("Disconnect Sessions="+_sessions.Count);
+			int total = _sessions.Count;
+			int concount = 1;
+			foreach (KeyValuePair<String, Session> p in _sessions)
+			{
+				Session s = p.Value;
+				s.deactivate();
+				Util.assert(null!=s);
+				Console.WriteLine("Session "+concount+"/"+total+"   "+p.Value);
+				concount++;
+			}
+		}
+
+		virtual public Session buildSession()
+		{
+			Session newsession = new Session();
+			return newsession;
+		}
+		virtual public void update()
+		{
+		}
+	}
+
+	public class Session : BasicSession
+	{
+		public Server _server = null;
+		public bool _isHost = false;
+		public Session()
+		{
+		}
+
+		override public void SendCallback(System.IAsyncResult ar)
+		{
+			SessionSentMessage m = new SessionSentMessage();
+			m._session = this;
+			m._result = ar;
+
+			_server.push(m);
+		}
+
+		override public void ReceiveCallback(System.IAsyncResult ar)
+		{
+			SessionReceivedMessage m = new SessionReceivedMessage();
+			m._session = this;
+			m._result = ar;
+
+			_server.push(m);
+		}
+
+		override public void onReceiveTest(String d)
+		{
+			Console.WriteLine(d);
+
+			Packet packet = new Packet();
+			packet._head._type = 200;
+			packet._body.put(d + " Replied");
+
+			this.send(packet);
+		}
+
+		override public void onReceiveLogin(String user, String password)
+		{
+			Util.assert(null != _key);
+			Packet packet = sendLoginReplyPacket(1, _key);
+			send(packet);
+		}
+	}
+}

@@ -32,7 +32,7 @@ namespace ObleNix
 		protected long _oldAliveTime = Util.tick (); // 前回送信した生存確認パケットの時刻
 		protected long _oldConnectingTime = Util.tick (); 
 		protected bool _active = true; // アクティブかどうか
-		protected Queue _sendQueue = new Queue (); // パケット送信キュー
+		protected System.Collections.Queue _sendQueue = new System.Collections.Queue (); // パケット送信キュー
 
 		
 		/// <summary>

@@ -384,7 +384,7 @@ namespace ObleNix
 			if (delta < RetryIntervalSeconds) return;
 			_oldConnectingTime = tick;
 
-			if (_mode == Mode.Closed && !_isReceiving && !_isSending)
+			if (_mode == Mode.Disconnected && !_isReceiving && !_isSending)
 			{
 				startConnect(_serverIp, _serverPort);
 			}

@@ -16,6 +16,7 @@ namespace ObleNix
 		public static int _aliveCheckTime = 1000 * 10;
 		public static int _port = 9280;
 		public static int _udpPort = 8050;
+		public static System.Net.IPAddress _broadcastAddress = System.Net.IPAddress.Broadcast;
 		public static int _maxQueueCount = 500;
 		public static bool _useAutoSocketClose = true;
 		public static bool _verbose = false;
@@ -29,6 +30,7 @@ namespace ObleNix
 		
 		private Queue _queue = new Queue();
 		private bool _finish = false;
+		public Dictionary<Int64, byte[]> _chunks = new Dictionary<Int64, byte[]>();
 
 		public Server()
 		{
@@ -43,6 +45,14 @@ namespace ObleNix
 		public void push(QueueMessage m)
 		{
 			_queue.push(m, 1000);
+		}
+
+		// サーバのスレッドで関数を実行する
+		public void pushFunction(ServerFunction f)
+		{
+			ServerFunctionMessage m = new ServerFunctionMessage();
+			m._function = f;
+			push(m);
 		}
 
 		public virtual void stopSocket()
@@ -65,6 +75,14 @@ namespace ObleNix
 
 			Util.assert(null != session);
 			session.closeSocket();
+
+			// ホストがいなくなったら最初のセッションをホストにする
+			if (session._isHost && 0 < _sessions.Count)
+			{
+				Session host = getAllSessions()[0] as Session;
+				host._isHost = true;
+				host.send(host.sendSetHostPacket(host._key));
+			}
 		}
 
 		public void addSession(Session newsession)
@@ -158,6 +176,45 @@ namespace ObleNix
 			_thread = null;
 		}
 		
+		public void run()
+		{
+			start();
+
+			Console.WriteLine("Server Started");
+			while (true)
+			{
+				Console.WriteLine("1. List Sessions");
+				Console.WriteLine("2. Disconnect Sessions");
+				Console.WriteLine("q. exit");
+
+				String input = Console.ReadLine();
+				if ("1" == input)
+				{
+					pushFunction(new ServerFunction(listSessions));
+				}
+				else if ("2" == input)
+				{
+					pushFunction(new ServerFunction(disconnectSessions));
+				}
+				else if ("q" == input || null == input)
+				{
+					break;
+				}
+				Thread.Sleep(0);
+			}
+
+			stop();
+		}
+
+		public Session getHost()
+		{
+			foreach (Session s in getAllSessions())
+			{
+				if (s._isHost) return s;
+			}
+			return null;
+		}
+
 		public ArrayList getAllSessions()
 		{
 			ArrayList list = new ArrayList();
@@ -287,6 +344,68 @@ namespace ObleNix
 			Util.assert(null != _key);
 			Packet packet = sendLoginReplyPacket(1, _key);
 			send(packet);
+
+			Session host = _server.getHost();
+			if (null == host)
+			{
+				_isHost = true;
+				host = this;
+			}
+			send(sendSetHostPacket(host._key));
+		}
+
+		override public void onReceiveQueryInformation(String d)
+		{
+			_server.listSessions();
+		}
+
+		override public void onReceiveAddObject(String key, Point d)
+		{
+			foreach (Session s in _server.getAllSessions())
+			{
+				if (s != this) s.send(sendAddObjectPacket(key, d));
+			}
+		}
+
+		override public void onReceiveUpdateObject(String key, Point position, Point velocity)
+		{
+			foreach (Session s in _server.getAllSessions())
+			{
+				if (s != this) s.send(sendUpdateObjectPacket(key, position, velocity));
+			}
+		}
+
+		override public void onReceiveRemoveObject(String key)
+		{
+			foreach (Session s in _server.getAllSessions())
+			{
+				if (s != this) s.send(sendRemoveObjectPacket(key));
+			}
+		}
+
+		override public void onReceiveAddForce(String objectkey, Point power)
+		{
+			Session host = _server.getHost();
+			if (null != host) host.send(sendAddForcePacket(objectkey, power));
+		}
+
+		override public void onReceiveSaveChunk(Int64 index, byte[] buffer)
+		{
+			_server._chunks[index] = buffer;
+			send(sendSaveChunkReplyPacket(index, 1));
+		}
+
+		override public void onReceiveLoadChunk(Int64 index)
+		{
+			byte[] buffer;
+			if (_server._chunks.TryGetValue(index, out buffer))
+			{
+				send(sendLoadChunkReplyPacket(index, 1, buffer));
+			}
+			else
+			{
+				send(sendLoadChunkReplyPacket(index, 0, new byte[0]));
+			}
 		}
 	}
 }

@@ -131,7 +131,7 @@ namespace ObleNix{
 			
 			Util.assert(false == _isSending);
 			
-			IPEndPoint ipep = new IPEndPoint(IPAddress.Broadcast, Server._udpPort);
+			IPEndPoint ipep = new IPEndPoint(Server._broadcastAddress, Server._udpPort);
 
 			_socket.BeginSendTo(data, 0, data.Length, SocketFlags.None, ipep, new AsyncCallback(SendCallback), _socket);
 			// Set after BeginSendTo; this is safe only because the callback is processed on this

@@ -10,7 +10,7 @@ namespace ObleNix
 		Socket _socket = null;
 		int _port = 9923;
 		bool _isSending = false;
-		Queue _queue = new Queue();
+		System.Collections.Queue _queue = new System.Collections.Queue();
 
 		public UdpClient()
 		{
@@ -51,8 +51,8 @@ namespace ObleNix
 			Byte[] _send = packet.packBytes();
 			
 			IPEndPoint ep = new IPEndPoint(IPAddress.Parse("127.0.0.1"), _port);
-			_socket.BeginSendTo(_send, 0, _send.Length, SocketFlags.None, ep, new System.AsyncCallback(SendtoCallback), _socket);
 			_isSending = true;
+			_socket.BeginSendTo(_send, 0, _send.Length, SocketFlags.None, ep, new System.AsyncCallback(SendtoCallback), _socket);
 		}
 
 		public void run()

@@ -91,6 +91,7 @@ namespace ObleNix{
 					Util.assert(tempRemote);
 					
 					IPEndPoint ipep = (IPEndPoint)tempRemote;
+					Console.WriteLine("Detect Server=" + net + "   Address=" + ipep.Address + "   Port=" + port);
 				}
 			}
 			

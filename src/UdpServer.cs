@@ -31,6 +31,15 @@ namespace ObleNix
 				return;
 			}
 			
+			// 受信したデータをパケットにして渡す
+			Packet p = new Packet(received);
+			Array.Copy(_receiveBuffer, p._head.data, PacketHead.HeadLength);
+			p._head.size = PacketHead.HeadLength;
+			p._head.read();
+			Array.Copy(_receiveBuffer, PacketHead.HeadLength, p._body.data, 0, p._head._bodyLength);
+			p._body.size = p._head._bodyLength;
+			PacketReceive(0, p);
+			
 			_socket.BeginReceiveFrom(_receiveBuffer, 0, _receiveBuffer.Length, SocketFlags.None, ref _remotePoint, new System.AsyncCallback(ReceiveFromCallback), _socket);
 			
 		}

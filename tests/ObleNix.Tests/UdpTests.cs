@@ -50,6 +50,7 @@ namespace ObleNix.Tests
 				Assert.True(server.waitFor("Udp Bind Port = 9923"));
 				using (Run client = new Run("udpclient"))
 				{
+					Assert.True(client.waitFor("Sent "));
 					Assert.True(server.waitFor("Receive Type=0   Spider"));
 				}
 			}

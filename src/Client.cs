@@ -94,6 +94,15 @@ namespace ObleNix
 		{
 		}
 
+		public override void onReceiveLoadChunkReply(Int64 index, int result, byte[] buffer)
+		{
+			Console.WriteLine("LoadChunk Index=" + index + "   Result=" + result + "   Size=" + buffer.Length);
+		}
+		public override void onReceiveSaveChunkReply(Int64 index, int result)
+		{
+			Console.WriteLine("SaveChunk Index=" + index + "   Result=" + result);
+		}
+
 		public override void onReceiveLoginReply(int success, String key)
 		{
 			_sessionKey = key;

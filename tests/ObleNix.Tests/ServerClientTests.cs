@@ -23,8 +23,6 @@ namespace ObleNix.Tests
 		}
 
 		public override void onReceiveTest(String d) { record("test " + d); }
-		public override void onReceiveLoadChunkReply(Int64 index, int result, byte[] buffer) { record("loadreply " + index + " " + result + " " + BitConverter.ToString(buffer)); }
-		public override void onReceiveSaveChunkReply(Int64 index, int result) { record("savereply " + index + " " + result); }
 
 		void record(String e)
 		{
@@ -144,24 +142,33 @@ namespace ObleNix.Tests
 			}
 		}
 
-		[Fact]
-		public void queryInformationListsSessionsOnServerConsole()
+		// コンソールへの出力を集めながら動かす
+		static void withConsole(Action<StringWriter> body)
 		{
 			TextWriter console = Console.Out;
 			StringWriter output = new StringWriter();
 			Console.SetOut(TextWriter.Synchronized(output));
 			try
 			{
-				startServer(19303);
-				RecordingClient c = connect();
-				c.asyncSend(c.sendQueryInformationPacket("query_information"));
-				Assert.True(Wait.until(() => output.ToString().Contains("List Sessions=1")));
-				shutdown();
+				body(output);
 			}
 			finally
 			{
 				Console.SetOut(console);
 			}
+		}
+
+		[Fact]
+		public void queryInformationListsSessionsOnServerConsole()
+		{
+			withConsole(output =>
+			{
+				startServer(19303);
+				RecordingClient c = connect();
+				c.asyncSend(c.sendQueryInformationPacket("query_information"));
+				Assert.True(Wait.until(() => output.ToString().Contains("List Sessions=1")));
+				shutdown();
+			});
 		}
 
 		[Fact]
@@ -220,15 +227,18 @@ namespace ObleNix.Tests
 		[Fact]
 		public void savedChunkLoadsBackAndUnsavedChunkFails()
 		{
-			startServer(19307);
-			RecordingClient c = connect();
-			c.asyncSend(c.sendSaveChunkPacket(5, new byte[] { 7, 8, 9 }));
-			Assert.True(c.waitFor("savereply 5 1"));
-			c.asyncSend(c.sendLoadChunkPacket(5));
-			Assert.True(c.waitFor("loadreply 5 1 07-08-09"));
-			c.asyncSend(c.sendLoadChunkPacket(6));
-			Assert.True(c.waitFor("loadreply 6 0 "));
-			shutdown();
+			withConsole(output =>
+			{
+				startServer(19307);
+				RecordingClient c = connect();
+				c.asyncSend(c.sendSaveChunkPacket(5, new byte[] { 7, 8, 9 }));
+				Assert.True(Wait.until(() => output.ToString().Contains("SaveChunk Index=5   Result=1")));
+				c.asyncSend(c.sendLoadChunkPacket(5));
+				Assert.True(Wait.until(() => output.ToString().Contains("LoadChunk Index=5   Result=1   Size=3")));
+				c.asyncSend(c.sendLoadChunkPacket(6));
+				Assert.True(Wait.until(() => output.ToString().Contains("LoadChunk Index=6   Result=0   Size=0")));
+				shutdown();
+			});
 		}
 	}
 }

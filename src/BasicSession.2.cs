@@ -200,7 +200,6 @@ namespace ObleNix
 			}
 			Util.assert (isConnected ());
 			Util.assert (_socket);
-			Util.assert (_socket.Connected);
 			
 			long currentTime = Util.tick (); // 現在時刻をミリ秒で取得
 			// _loginTime is reset whenever a keep-alive arrives, so this measures the time since
@@ -276,7 +275,6 @@ namespace ObleNix
 			}
 			
 			Util.assert (null != _socket);
-			Util.assert (_socket.Connected);
 			Util.assert (_active);
 			Util.assert (!_isSending);
 			
@@ -471,7 +469,6 @@ namespace ObleNix
 			}
 			Util.assert (28 == _receivePacket._head.size);
 			Util.assert (null != _socket);
-			Util.assert (_socket.Connected);
 			Util.assert (!_isReceiving);
 			PacketBuffer buffer = null;
 			if (_receivingHead) {

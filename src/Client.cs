@@ -401,17 +401,17 @@ namespace ObleNix
 		public void sendAddObject(String key, Point p)
 		{
 			Packet packet = sendAddObjectPacket(key, p);
-			send(packet);
+			asyncSend(packet);
 		}
 		public void sendRemoveObject(String key)
 		{
 			Packet packet = sendRemoveObjectPacket(key);
-			send(packet);
+			asyncSend(packet);
 		}
 		public void sendUpdateObject(String key, Point pos, Point vel)
 		{
 			Packet packet = sendUpdateObjectPacket(key, pos, vel);
-			send(packet);
+			asyncSend(packet);
 		}
 
 		public static String makeGuid()

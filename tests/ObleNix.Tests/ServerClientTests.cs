@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -180,9 +182,9 @@ namespace ObleNix.Tests
 			RecordingClient c = connect();
 			Point p = new Point(1, 2, 3);
 			Point v = new Point(4, 5, 6);
-			a.asyncSend(a.sendAddObjectPacket("o1", p));
-			a.asyncSend(a.sendUpdateObjectPacket("o1", p, v));
-			a.asyncSend(a.sendRemoveObjectPacket("o1"));
+			a.sendAddObject("o1", p);
+			a.sendUpdateObject("o1", p, v);
+			a.sendRemoveObject("o1");
 			foreach (RecordingClient other in new RecordingClient[] { b, c })
 			{
 				Assert.True(other.waitFor("remove o1"));
@@ -193,6 +195,33 @@ namespace ObleNix.Tests
 			a.testPacket("barrier");
 			Assert.True(a.waitFor("test barrier Replied"));
 			Assert.Equal(0, a.count("add") + a.count("update") + a.count("remove"));
+			shutdown();
+		}
+
+		[Fact]
+		public void resetConnectionsLeaveTheServerRunning()
+		{
+			startServer(19308);
+			RecordingClient a = connect();
+			bool sending = true;
+			Thread sender = new Thread(() => { while (sending) { a.sendAddObject("o", new Point(1, 2, 3)); Thread.Sleep(2); } });
+			sender.Start();
+			byte[] bytes = a.sendTestPacket("reset").pack();
+			for (int i = 0; i < 40; i++)
+			{
+				using (Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+				{
+					s.Connect(IPAddress.Loopback, 19308);
+					for (int j = 0; j < 3; j++) s.Send(bytes);
+					Thread.Sleep(10);
+					s.LingerState = new LingerOption(true, 0);
+				}
+			}
+			sending = false;
+			sender.Join();
+			a.testPacket("alive");
+			Assert.True(a.waitFor("test alive Replied"));
+			Assert.True(Wait.until(() => 1 == sessionCount()));
 			shutdown();
 		}
 

@@ -316,10 +316,10 @@ namespace ObleNix
 			Util.assert (0 < sendLength);
 			
 			Util.assert (!_isSending); // 送信中は送信しない
-			_socket.BeginSend (buffer.data, _sendPosition, sendLength, SocketFlags.None, new AsyncCallback (SendCallback), _socket);
-			// The flag is set here and cleared only in doSendCallback, so at most one send is ever
-			// outstanding.
+			// The flag is set before BeginSend, even for a callback that runs at once, and cleared only
+			// in doSendCallback, so at most one send is ever outstanding.
 			_isSending = true;
+			_socket.BeginSend (buffer.data, _sendPosition, sendLength, SocketFlags.None, new AsyncCallback (SendCallback), _socket);
 		}
 
 		// パケット送信時のコールバック関数
@@ -496,8 +496,8 @@ namespace ObleNix
 			
 			Util.assert (0 < receiveLength);
 
-			_socket.BeginReceive (buffer.data, _receivePosition, receiveLength, SocketFlags.None, new AsyncCallback (ReceiveCallback), _socket);
 			_isReceiving = true;
+			_socket.BeginReceive (buffer.data, _receivePosition, receiveLength, SocketFlags.None, new AsyncCallback (ReceiveCallback), _socket);
 			
 			if (Server._verbose) {
 			}
@@ -520,13 +520,12 @@ namespace ObleNix
 				Socket s = (Socket)ar.AsyncState;
 				Util.assert (null != s);
 				int receivedSize = s.EndReceive (ar);
-				// The position is advanced before the _active check, but the result is not used
-				// once the session is inactive.
-				_receivePosition += receivedSize;
-				
+				// The position is advanced only while the session is active, so the reset done by
+				// closeSocket stays in force for the next connection.
 				if (!_active) {
 					return;
 				}
+				_receivePosition += receivedSize;
 				
 				// 相手がソケットを閉じていた場合に切断処理をする
 				if (0 == receivedSize) {
@@ -634,6 +633,10 @@ namespace ObleNix
 			_oldConnectingTime = Util.tick ();
 			_stateTime = Util.tick ();
 			_sendPacket = null;
+			_sendingHead = true;
+			_sendPosition = 0;
+			_receivingHead = true;
+			_receivePosition = 0;
 			_receivePacket.clear (); // パケットをクリア
 			Util.assert (28 == _receivePacket._head.size);
 			_sendQueue.Clear (); // 送信キューをクリア

@@ -20,6 +20,8 @@ namespace ObleNix
 		public static int _maxQueueCount = 500;
 		public static bool _useAutoSocketClose = true;
 		public static bool _verbose = false;
+		public static String _user = "user"; // ログインできるアカウント
+		public static String _password = "password";
 
 		static Server _self = null;
 		
@@ -58,6 +60,7 @@ namespace ObleNix
 		public virtual void stopSocket()
 		{
 			_socket.Close();
+			foreach (Session s in getAllSessions()) s.closeSocket();
 			_sessions.Clear();
 		}
 
@@ -342,6 +345,12 @@ namespace ObleNix
 		override public void onReceiveLogin(String user, String password)
 		{
 			Util.assert(null != _key);
+			// アカウントが違えば切断する
+			if (Server._user != user || Server._password != password)
+			{
+				deactivate();
+				return;
+			}
 			Packet packet = sendLoginReplyPacket(1, _key);
 			send(packet);
 

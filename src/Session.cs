@@ -36,8 +36,7 @@ namespace ObleNix
 		
 		public override string ToString()
 		{
-			// Throws if _session is null, which is its default.
-			return "Object="+_key+"    "+"Session="+_session._key+"  "+"Position="+_point+"   "+"Velocity="+_velocity;
+			return "Object="+_key+"    "+"Session="+(null != _session ? _session._key : "")+"  "+"Position="+_point+"   "+"Velocity="+_velocity;
 		}
 	}
 }

@@ -28,6 +28,7 @@ namespace ObleNix
 			int received = listener.EndReceiveFrom(ar, ref rep);
 			if (0 == received)
 			{
+				_socket.BeginReceiveFrom(_receiveBuffer, 0, _receiveBuffer.Length, SocketFlags.None, ref _remotePoint, new System.AsyncCallback(ReceiveFromCallback), _socket);
 				return;
 			}
 			

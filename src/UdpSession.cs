@@ -22,7 +22,7 @@ namespace ObleNix
 		        byte[] data = new byte[1024];
 		        IPEndPoint ipep = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 9999);
 
-		        Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+		        using Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 			string aa = "Hello" ; 
 			data = Encoding.ASCII.GetBytes(aa);
 		        socket.SendTo(data, data.Length, SocketFlags.None, ipep);
@@ -50,7 +50,7 @@ namespace ObleNix
 
 		        IPEndPoint ipep = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 9050);
 
-		        Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+		        using Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
 		        string welcome = "Hello, are you there?";
 		        data = Encoding.ASCII.GetBytes(welcome);

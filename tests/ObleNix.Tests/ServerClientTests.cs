@@ -107,6 +107,15 @@ namespace ObleNix.Tests
 			RecordingClient c = connect();
 			Assert.Equal(1, c.count("login 1 "));
 
+			// 違うパスワードには返事をせずに切断する
+			using (Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+			{
+				s.Connect(IPAddress.Loopback, 19301);
+				s.Send(c.sendLoginPacket("user", "wrong").pack());
+				s.ReceiveTimeout = 5000;
+				Assert.Equal(0, s.Receive(new byte[100]));
+			}
+
 			c.testPacket("Hello");
 			Assert.True(c.waitFor("test Hello Replied"));
 
@@ -114,6 +123,32 @@ namespace ObleNix.Tests
 			Assert.True(c.waitFor("disconnected"));
 			Assert.True(c.waitFor("login 1 ", 2));
 			shutdown();
+		}
+
+		[Fact]
+		public void clientReadsInStepAfterADropInTheMiddleOfAPacket()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 19309);
+			listener.Start();
+			RecordingClient c = new RecordingClient();
+			c.setServer("127.0.0.1", 19309);
+			c.start();
+			byte[] reply = c.sendLoginReplyPacket(1, "k1").pack();
+			using (Socket s = listener.AcceptSocket())
+			{
+				Thread.Sleep(200);
+				s.Receive(new byte[1000]); // ログイン要求
+				s.Send(reply, 10, SocketFlags.None);
+			}
+			Assert.True(Wait.until(() => listener.Pending()));
+			using (Socket s = listener.AcceptSocket())
+			{
+				s.Send(reply);
+				Assert.True(c.waitFor("login 1 k1"));
+			}
+			c.stop();
+			c.deactivate();
+			listener.Stop();
 		}
 
 		[Fact]

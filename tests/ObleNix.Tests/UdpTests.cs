@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -48,6 +50,11 @@ namespace ObleNix.Tests
 			using (Run server = new Run("udpserver"))
 			{
 				Assert.True(server.waitFor("Udp Bind Port = 9923"));
+				// 空のデータグラムの後も受信を続ける
+				using (Socket empty = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+				{
+					empty.SendTo(new byte[0], new IPEndPoint(IPAddress.Loopback, 9923));
+				}
 				using (Run client = new Run("udpclient"))
 				{
 					Assert.True(client.waitFor("Sent "));

@@ -70,7 +70,7 @@ namespace ObleNix
 			_receivePacket.prepareHead ();
 			// Incoming packets are read header first, and the header is assumed to be exactly 28
 			// bytes everywhere in this class.
-			Util.assert (28 == _receivePacket._head.size);
+			Util.assert (PacketHead.HeadLength == _receivePacket._head.size);
 		}
 
 		~BasicSession ()
@@ -467,13 +467,13 @@ namespace ObleNix
 			if (null == _socket) {
 				return;
 			}
-			Util.assert (28 == _receivePacket._head.size);
+			Util.assert (PacketHead.HeadLength == _receivePacket._head.size);
 			Util.assert (null != _socket);
 			Util.assert (!_isReceiving);
 			PacketBuffer buffer = null;
 			if (_receivingHead) {
 				buffer = _receivePacket._head; // ヘッダ
-				Util.assert (28 == buffer.size);
+				Util.assert (PacketHead.HeadLength == buffer.size);
 				if (Server._verbose) {
 				}
 			} else {
@@ -514,7 +514,7 @@ namespace ObleNix
 		{
 			Util.assert (_isReceiving);
 			_isReceiving = false;
-			Util.assert (28 == _receivePacket._head.size);
+			Util.assert (PacketHead.HeadLength == _receivePacket._head.size);
 			
 			try {
 				Socket s = (Socket)ar.AsyncState;
@@ -544,7 +544,7 @@ namespace ObleNix
 						
 						_receivePacket._head.read (); // ヘッダーを読む
 						
-						Util.assert (_receivePacket._head.size == 28);
+						Util.assert (_receivePacket._head.size == PacketHead.HeadLength);
 						
 						
 						// データ部分の長さが受信バッファに収まらない場合は切断する
@@ -573,7 +573,7 @@ namespace ObleNix
 						_receivePacket.clear (); // 受信用のデータをクリア
 						_receivePacket.prepareHead (); // ヘッダはデフォルトのデータをいれる
 						
-						Util.assert (_receivePacket._head.size == 28);
+						Util.assert (_receivePacket._head.size == PacketHead.HeadLength);
 					} else if (_receivePosition < _receivePacket._body.size) {
 						// 受信しきれていない場合は受信しきれていない部分を受信する
 					} else {
@@ -638,7 +638,7 @@ namespace ObleNix
 			_receivingHead = true;
 			_receivePosition = 0;
 			_receivePacket.clear (); // パケットをクリア
-			Util.assert (28 == _receivePacket._head.size);
+			Util.assert (PacketHead.HeadLength == _receivePacket._head.size);
 			_sendQueue.Clear (); // 送信キューをクリア
 			_socket = null;
 		}

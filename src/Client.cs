@@ -163,7 +163,7 @@ namespace ObleNix
 		public void testPacket(String message)
 		{
 			Packet p = new Packet();
-			p._head._type = 200;
+			p._head._type = (int)Protocol.TEST;
 			p._body.put(message);
 
 			asyncSend(p);

@@ -336,7 +336,7 @@ namespace ObleNix
 			Console.WriteLine(d);
 
 			Packet packet = new Packet();
-			packet._head._type = 200;
+			packet._head._type = (int)Protocol.TEST;
 			packet._body.put(d + " Replied");
 
 			this.send(packet);

@@ -238,8 +238,6 @@ namespace ObleNix
 		// 生存確認パケットを受け取った時に処理(よって生存確認パケットは同期処理と同じ)
 		public override void onReceiveAliveCheck (long time)
 		{
-			DateTime receiveTime = new DateTime (time);
-			
 			//logic --- ここから ->
 			_loginTime = Util.tick (); // それぞれのセッションのログイン時刻を更新
 			//logic --- ここまで ->

@@ -272,8 +272,7 @@ namespace ObleNix
 						p._x = position._x;
 						p._y = position._y + stackCount;
 						p._z = position._z;
-						String _key = key;
-						Packet packet = sendUpdateObjectPacket(_key, p, velocity);
+						Packet packet = sendUpdateObjectPacket(key, p, velocity);
 						Console.WriteLine("UpdateObject Position=" + p + "   Velocity=" + velocity);
 						asyncSend(packet);
 						stackCount += 3;
@@ -315,8 +314,7 @@ namespace ObleNix
 
 					foreach (String key in keys)
 					{
-						String _key = key;
-						Packet packet = sendRemoveObjectPacket(_key);
+						Packet packet = sendRemoveObjectPacket(key);
 						asyncSend(packet);
 					}
 					keys.Clear();
@@ -335,8 +333,7 @@ namespace ObleNix
 
 					foreach (String key in keys)
 					{
-						String _key = key;
-						Packet packet = sendAddForcePacket(_key, power);
+						Packet packet = sendAddForcePacket(key, power);
 						asyncSend(packet);
 					}
 				}

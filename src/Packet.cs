@@ -97,8 +97,7 @@ namespace ObleNix
 
 		public void write2(ref Byte[] dst)
 		{
-			Byte[] src = pack();
-			dst = src;
+			dst = pack();
 		}
 
 		public void prepareHead()
@@ -116,7 +115,7 @@ namespace ObleNix
 		{
 			refreshHead();
 
-			Util.assert(System.Convert.ToInt32(_head.size) == PacketHead.HeadLength);
+			Util.assert(_head.size == PacketHead.HeadLength);
 
 			Byte[] src = new Byte[_head.size + _body.size];
 
@@ -129,8 +128,7 @@ namespace ObleNix
 
 		public Byte[] packBytes()
 		{
-			Byte[] src = pack();
-			return src;
+			return pack();
 		}
 		public override String ToString()
 		{

@@ -97,8 +97,7 @@ namespace ObleNix
 			Byte[] data = this.readBytes(4);
 			this.convertEndian(data);
 
-			int r = System.BitConverter.ToInt32(data, 0);
-			return r;
+			return System.BitConverter.ToInt32(data, 0);
 		}
 		public void put(int v)
 		{
@@ -112,8 +111,7 @@ namespace ObleNix
 			Byte[] data = this.readBytes(8);
 			this.convertEndian(data);
 
-			Int64 r = System.BitConverter.ToInt64(data, 0);
-			return r;
+			return System.BitConverter.ToInt64(data, 0);
 		}
 		public void put(Int64 v)
 		{
@@ -132,8 +130,7 @@ namespace ObleNix
 		{
 			int length = this.getInt32();
 			Byte[] data = this.readBytes(length);
-			String s = System.Text.Encoding.UTF8.GetString(data);
-			return s;
+			return System.Text.Encoding.UTF8.GetString(data);
 		}
 
 		public void put(Point s)
@@ -156,8 +153,7 @@ namespace ObleNix
 			Byte[] data = this.readBytes(4);
 			this.convertEndian(data);
 
-			float r = System.BitConverter.ToSingle(data, 0);
-			return r;
+			return System.BitConverter.ToSingle(data, 0);
 		}
 		public void put(float v)
 		{
@@ -171,8 +167,7 @@ namespace ObleNix
 			Byte[] data = this.readBytes(8);
 			this.convertEndian(data);
 
-			Double r = System.BitConverter.ToDouble(data, 0);
-			return r;
+			return System.BitConverter.ToDouble(data, 0);
 		}
 		public void put(Double v)
 		{
@@ -185,8 +180,7 @@ namespace ObleNix
 		{
 			int length = this.getInt32();
 			Util.assert(0 <= length);
-			Byte[] data = this.readBytes(length);
-			return data;
+			return this.readBytes(length);
 		}
 		public void put(Byte[] buffer)
 		{

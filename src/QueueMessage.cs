@@ -39,7 +39,7 @@ namespace ObleNix{
 			
 			if( overflow )
 			{
-				bool r = _event.WaitOne(TimeSpan.FromMilliseconds(milli));
+				_event.WaitOne(TimeSpan.FromMilliseconds(milli));
 			}
 
 			lock(_queue){

@@ -257,9 +257,8 @@ namespace ObleNix
 					removes.Add(s);
 				}
 			}
-			foreach (Session s0 in removes)
+			foreach (Session s in removes)
 			{
-				Session s = s0 as Session;
 				Util.assert(null!=s);
 				Util.assert(false==s.active);
 				removeSession(s);
@@ -297,8 +296,7 @@ namespace ObleNix
 
 		virtual public Session buildSession()
 		{
-			Session newsession = new Session();
-			return newsession;
+			return new Session();
 		}
 		virtual public void update()
 		{

@@ -35,7 +35,6 @@ namespace ObleNix
 			
 			Packet packet = new Packet();
 			packet._body.put("Spider");
-			Byte[] _send = packet.pack();
 			
 			_queue.Enqueue(packet);
 			
@@ -47,7 +46,7 @@ namespace ObleNix
 			if (true == _isSending) return;
 			
 			if (_queue.Count <= 0) return;
-			Packet packet = (_queue.Dequeue() as Packet);
+			Packet packet = _queue.Dequeue() as Packet;
 			Byte[] _send = packet.packBytes();
 			
 			IPEndPoint ep = new IPEndPoint(IPAddress.Parse("127.0.0.1"), _port);

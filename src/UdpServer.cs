@@ -23,8 +23,7 @@ namespace ObleNix
 		private void ReceiveFromCallback(System.IAsyncResult ar)
 		{
 			Socket listener = (Socket)ar.AsyncState;
-			IPEndPoint ep = new IPEndPoint(IPAddress.Any, 0);
-			EndPoint rep = ep;
+			EndPoint rep = new IPEndPoint(IPAddress.Any, 0);
 			int received = listener.EndReceiveFrom(ar, ref rep);
 			if (0 == received)
 			{

@@ -23,12 +23,10 @@ namespace ObleNix
 		        IPEndPoint ipep = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 9999);
 
 		        using Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-			string aa = "Hello" ; 
-			data = Encoding.ASCII.GetBytes(aa);
+			data = Encoding.ASCII.GetBytes("Hello");
 		        socket.SendTo(data, data.Length, SocketFlags.None, ipep);
 
-		        IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-		        EndPoint Remote = (EndPoint)(sender);
+		        EndPoint Remote = new IPEndPoint(IPAddress.Any, 0);
 
 		        // A fresh 1024-byte buffer; a longer datagram does not fit and ReceiveFrom throws
 		        // instead of returning.
@@ -56,8 +54,7 @@ namespace ObleNix
 		        data = Encoding.ASCII.GetBytes(welcome);
 		        socket.SendTo(data, data.Length, SocketFlags.None, ipep);
 
-		        IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-		        EndPoint Remote = (EndPoint)(sender);
+		        EndPoint Remote = new IPEndPoint(IPAddress.Any, 0);
 
 		        data = new byte[1024];
 		        int recv = socket.ReceiveFrom(data, ref Remote);
@@ -97,8 +94,7 @@ namespace ObleNix
 		        newsock.Bind(ipep);
 		        Console.WriteLine("Waiting for a client...");
 
-		        IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-		        EndPoint Remote = (EndPoint)(sender);
+		        EndPoint Remote = new IPEndPoint(IPAddress.Any, 0);
 
 		        recv = newsock.ReceiveFrom(data, ref Remote);
 

@@ -50,8 +50,7 @@ namespace ObleNix{
 
 		public static string getCurrentDir()
 		{
-			string s = Directory.GetCurrentDirectory();
-			return s;
+			return Directory.GetCurrentDirectory();
 		}
 
 		/// <summary>

@@ -7,7 +7,7 @@ namespace ObleNix
 {
 	public class Client : BasicSession
 	{
-		const int RetryIntervalSeconds = 1000;
+		const int RetryIntervalMilliseconds = 1000;
 
 		String _sessionKey = null;
 		bool _isHost = false;
@@ -152,7 +152,7 @@ namespace ObleNix
 			{
 				process();
 
-				QueueMessage qm = _queue.pop(RetryIntervalSeconds);
+				QueueMessage qm = _queue.pop(RetryIntervalMilliseconds);
 				if (null == qm) continue;
 
 				Util.assert(null != qm);
@@ -380,14 +380,14 @@ namespace ObleNix
 		}
 		public void push(QueueMessage m)
 		{
-			_queue.push(m, RetryIntervalSeconds);
+			_queue.push(m, RetryIntervalMilliseconds);
 		}
 
 		public void checkConnection()
 		{
 			long tick = Util.tick();
 			long delta = (tick - _oldConnectingTime);
-			if (delta < RetryIntervalSeconds) return;
+			if (delta < RetryIntervalMilliseconds) return;
 			_oldConnectingTime = tick;
 
 			if (_mode == Mode.Disconnected && !_isReceiving && !_isSending)

@@ -81,9 +81,9 @@ namespace ObleNix
 			_body = new PacketBuffer();
 		}
 
-		public Packet(int maxbufer)
+		public Packet(int maxBuffer)
 		{
-			_body = new PacketBuffer(maxbufer);
+			_body = new PacketBuffer(maxBuffer);
 		}
 
 		public void clear()
@@ -95,7 +95,7 @@ namespace ObleNix
 			prepareHead();
 		}
 
-		public void write2(ref Byte[] dst)
+		public void writeTo(ref Byte[] dst)
 		{
 			dst = pack();
 		}

@@ -47,11 +47,11 @@ namespace ObleNix
 			
 			if (_queue.Count <= 0) return;
 			Packet packet = _queue.Dequeue() as Packet;
-			Byte[] _send = packet.packBytes();
+			Byte[] data = packet.packBytes();
 			
 			IPEndPoint ep = new IPEndPoint(IPAddress.Parse("127.0.0.1"), _port);
 			_isSending = true;
-			_socket.BeginSendTo(_send, 0, _send.Length, SocketFlags.None, ep, new System.AsyncCallback(SendtoCallback), _socket);
+			_socket.BeginSendTo(data, 0, data.Length, SocketFlags.None, ep, new System.AsyncCallback(SendtoCallback), _socket);
 		}
 
 		public void run()

@@ -225,7 +225,7 @@ namespace ObleNix
 
 			long currentTime = Util.tick ();
 			long passTime = currentTime - _oldAliveTime; // 現在の時刻から、最後に送信してから時間を引く
-			// At most one keep-alive is sent per 1000 ticks.
+			// At most one keep-alive is sent per 1000 ms.
 			if (passTime < 1000)
 				return;
 

@@ -309,8 +309,7 @@ namespace ObleNix
 
 		public virtual void onReceiveLoadChunkReply(Int64 index, int result, byte[] buffer ){}
 		/// <summary>
-		/// Order is index, result, then the buffer, as written by sendLoginChunkReplyPacket's
-		/// counterpart below.
+		/// Order is index, result, then the buffer, as written by sendLoadChunkReplyPacket below.
 		/// </summary>
 		public virtual void parseLoadChunkReplyPacket(Packet p)
 		{

@@ -65,9 +65,8 @@ namespace ObleNix{
 				}
 			}
 			
-			if( ok )
+			if( !ok )
 			{
-			}else {
 				ok = _queueEvent.WaitOne(TimeSpan.FromMilliseconds(milliseconds));
 			}
 			
